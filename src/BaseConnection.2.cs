@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+
+namespace Melnovo.Connect.Sdk.Authentication
+{
+    public abstract class BaseConnection : IConnection
+    {
+        public abstract Task<string> GetAccessTokenAsync();
+
+        public async Task<string> GetAuthorizationHeaderAsync()
+        {
+            var accessToken = await GetAccessTokenAsync();
+            return $"Bearer {accessToken}";
+        }
+    }
+}
