@@ -55,6 +55,15 @@ public class AuthorityFixture : IAsyncLifetime, ICollectionFixture<AuthorityFixt
         };
     }
 
+    /// <summary>
+    /// Storage holding the pair that a sign-in of the user gave.
+    /// </summary>
+    internal async Task<TestStorage> StoredAsync(string user)
+    {
+        var token = await SignInAsync(user);
+        return new TestStorage { Value = new RefreshTokenStorageValue { RefreshToken = token.RefreshToken, AccessToken = token.AccessToken } };
+    }
+
     public static string Claim(string token, string type) =>
         new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.Single(c => c.Type == type).Value;
 }

@@ -8,19 +8,13 @@ namespace Melnovo.Connect.Sdk.Authentication.Tests;
 [Collection(AuthorityFixture.Name)]
 public class RefreshTokenConnectionTests(AuthorityFixture authority)
 {
-    private async Task<TestStorage> StoredAsync(string user)
-    {
-        var token = await authority.SignInAsync(user);
-        return new TestStorage { Value = new RefreshTokenStorageValue { RefreshToken = token.RefreshToken, AccessToken = token.AccessToken } };
-    }
-
     private RefreshTokenConnection Connect(TestStorage storage, AuthenticationOptions options = null, HttpMessageHandler handler = null) =>
         new RefreshTokenConnection(options ?? authority.UserOptions(), new HttpClient(handler ?? new HttpClientHandler()), storage, new DefaultConnectionTokenCache());
 
     [Fact]
     public async Task Loads_the_stored_pair_once_renews_it_and_caches_the_new_tokens()
     {
-        var storage = await StoredAsync("alice");
+        var storage = await authority.StoredAsync("alice");
         var stored = storage.Value;
         var handler = new CountingHandler();
         var connection = Connect(storage, handler: handler);
@@ -41,7 +35,7 @@ public class RefreshTokenConnectionTests(AuthorityFixture authority)
     {
         var nothingStored = Connect(new TestStorage());
         var noRefreshToken = Connect(new TestStorage { Value = new RefreshTokenStorageValue { AccessToken = "access" } });
-        var spent = await StoredAsync("alice");
+        var spent = await authority.StoredAsync("alice");
         await Connect(new TestStorage { Value = spent.Value }).GetAccessTokenAsync();
         var wrongClient = authority.UserOptions();
         wrongClient.ClientSecret = "wrong-secret";
@@ -50,7 +44,7 @@ public class RefreshTokenConnectionTests(AuthorityFixture authority)
         await Assert.ThrowsAsync<RefreshTokenException>(() => noRefreshToken.GetAccessTokenAsync());
         // invalid_grant, then a 401 Unauthorized
         await Assert.ThrowsAsync<RefreshTokenException>(() => Connect(spent).GetAccessTokenAsync());
-        await Assert.ThrowsAsync<RefreshTokenException>(async () => await Connect(await StoredAsync("alice"), wrongClient).GetAccessTokenAsync());
+        await Assert.ThrowsAsync<RefreshTokenException>(async () => await Connect(await authority.StoredAsync("alice"), wrongClient).GetAccessTokenAsync());
     }
 
     [Fact]
@@ -58,9 +52,9 @@ public class RefreshTokenConnectionTests(AuthorityFixture authority)
     {
         var options = authority.UserOptions(validateMissingContextClaims: true);
 
-        await Assert.ThrowsAsync<MissingConnectClaimsException>(async () => await Connect(await StoredAsync("bob"), options).GetAccessTokenAsync());
-        Assert.NotNull(await Connect(await StoredAsync("alice"), options).GetAccessTokenAsync());
-        Assert.NotNull(await Connect(await StoredAsync("bob")).GetAccessTokenAsync());
+        await Assert.ThrowsAsync<MissingConnectClaimsException>(async () => await Connect(await authority.StoredAsync("bob"), options).GetAccessTokenAsync());
+        Assert.NotNull(await Connect(await authority.StoredAsync("alice"), options).GetAccessTokenAsync());
+        Assert.NotNull(await Connect(await authority.StoredAsync("bob")).GetAccessTokenAsync());
     }
 
     [Fact]
@@ -73,7 +67,7 @@ public class RefreshTokenConnectionTests(AuthorityFixture authority)
                 : null
         };
 
-        var exception = await Assert.ThrowsAsync<OidcProtocolException>(async () => await Connect(await StoredAsync("alice"), handler: handler).GetAccessTokenAsync());
+        var exception = await Assert.ThrowsAsync<OidcProtocolException>(async () => await Connect(await authority.StoredAsync("alice"), handler: handler).GetAccessTokenAsync());
 
         Assert.Equal(HttpStatusCode.ServiceUnavailable, exception.StatusCode);
         Assert.Equal("authority down for maintenance", exception.InnerException.Message);

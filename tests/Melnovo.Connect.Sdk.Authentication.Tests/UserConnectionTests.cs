@@ -18,12 +18,6 @@ public class UserConnectionTests(AuthorityFixture authority)
         return (connection, dialog, storage);
     }
 
-    private async Task<TestStorage> StoredAsync(string user)
-    {
-        var token = await authority.SignInAsync(user);
-        return new TestStorage { Value = new RefreshTokenStorageValue { RefreshToken = token.RefreshToken, AccessToken = token.AccessToken } };
-    }
-
     [Fact]
     public async Task Signs_in_through_the_dialog_once_then_serves_the_cache()
     {
@@ -41,7 +35,7 @@ public class UserConnectionTests(AuthorityFixture authority)
     [Fact]
     public async Task Renews_a_stored_pair_without_the_dialog()
     {
-        var storage = await StoredAsync("alice");
+        var storage = await authority.StoredAsync("alice");
         var stored = storage.Value.RefreshToken;
         var (connection, dialog, _) = Connect(storage);
 
@@ -56,7 +50,7 @@ public class UserConnectionTests(AuthorityFixture authority)
     public async Task Reopens_the_dialog_when_the_refresh_token_is_refused_or_the_claims_are_missing()
     {
         var (refused, refusedDialog, _) = Connect(new TestStorage { Value = new RefreshTokenStorageValue { RefreshToken = "unknown" } });
-        var (noClaims, noClaimsDialog, _) = Connect(await StoredAsync("bob"), authority.UserOptions(validateMissingContextClaims: true));
+        var (noClaims, noClaimsDialog, _) = Connect(await authority.StoredAsync("bob"), authority.UserOptions(validateMissingContextClaims: true));
 
         Assert.Equal("alice", AuthorityFixture.Claim(await refused.GetAccessTokenAsync(), "sub"));
         Assert.NotNull(Assert.Single(refusedDialog.OpenedWithDisco));
