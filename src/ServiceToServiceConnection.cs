@@ -5,7 +5,8 @@
  * the token endpoint, posts the client id and secret in the body with the audience and scopes, and
  * stores the result under the same key. The key is either an audience id resolved through the
  * options, with null or the default id meaning the main audience, or, in the two-argument
- * overload, the audience string itself. The header methods wrap the token as a bearer value.
+ * overload, the audience string and the scopes together. The header methods wrap the token as a
+ * bearer value.
  */
 namespace Melnovo.Connect.Sdk.Authentication;
 
@@ -129,14 +130,16 @@ public class ServiceToServiceConnection : IConnection, IServiceToServiceConnecti
         }
 
         _logger.LogDebug($"GetAccessTokenAsync for client {this._options.ClientId}, audience - {audience}, scopes - {scopes}");
-        // Here the audience string itself is the cache key.
-        if (!_tokenCache.Valid(audience))
+        // Here the audience string and the scopes together are the cache key, so other scopes, or
+        // an audience that equals a configured audience id, never get another request's token.
+        var cacheKey = audience + " " + scopes;
+        if (!_tokenCache.Valid(cacheKey))
         {
             _logger.LogDebug("GetAccessTokenAsync access token cache not valid for " + this._options.ClientId);
             await semaphoreSlim.WaitAsync();
             try
             {
-                if (!_tokenCache.Valid(audience))
+                if (!_tokenCache.Valid(cacheKey))
                 {
                     _logger.LogDebug("GetAccessTokenAsync inside Semaphore access token cache not valid for " + this._options.ClientId);
                     var parameters = new IdentityModel.Client.Parameters
@@ -159,7 +162,7 @@ public class ServiceToServiceConnection : IConnection, IServiceToServiceConnecti
                          _logger.LogDebug("GetAccessTokenAsync get access token using client credentials for " + this._options.ClientId);
                         var response = await _oidcProtocolHandler.RequestClientCredentialsTokenAsync(request);
                         var connectionToken = ConnectionTokenFactory.Create(response, null);
-                        _tokenCache.Set(connectionToken, audience);
+                        _tokenCache.Set(connectionToken, cacheKey);
                         _logger.LogInformation("GetAccessTokenAsync successfully got access token for client " + this._options.ClientId);
                     }
                 }
@@ -170,7 +173,7 @@ public class ServiceToServiceConnection : IConnection, IServiceToServiceConnecti
             }
         }
 
-        return _tokenCache.Get(audience).AccessToken;
+        return _tokenCache.Get(cacheKey).AccessToken;
     }
 
     public async Task<string> GetAuthorizationHeaderAsync()

@@ -64,16 +64,18 @@ public class ServiceToServiceConnectionTests(AuthorityFixture authority)
     }
 
     [Fact]
-    public async Task Gets_a_token_for_an_explicit_audience_cached_under_it()
+    public async Task Gets_a_token_for_an_explicit_audience_cached_under_it_and_its_scopes()
     {
-        var cache = new DefaultConnectionTokenCache();
-        var connection = Connect(Options(), cache);
+        var connection = Connect(Options(), new DefaultConnectionTokenCache());
 
         var token = await connection.GetAccessTokenAsync("https://files.example", "files.read files.write");
 
         Assert.Equal("https://files.example", AuthorityFixture.Claim(token, "aud"));
         Assert.Equal("files.read files.write", AuthorityFixture.Claim(token, "scope"));
-        Assert.Equal(token, cache.Get("https://files.example").AccessToken);
+        Assert.Equal(token, await connection.GetAccessTokenAsync("https://files.example", "files.read files.write"));
+        Assert.Equal("files.read", AuthorityFixture.Claim(await connection.GetAccessTokenAsync("https://files.example", "files.read"), "scope"));
+        await connection.GetAccessTokenAsync("reports");
+        Assert.Equal("reports", AuthorityFixture.Claim(await connection.GetAccessTokenAsync("reports", "files.read"), "aud"));
         await Assert.ThrowsAsync<ArgumentNullException>(() => connection.GetAccessTokenAsync(" ", "files.read"));
         await Assert.ThrowsAsync<ArgumentNullException>(() => connection.GetAccessTokenAsync("https://files.example", ""));
     }
