@@ -28,13 +28,13 @@ namespace Melnovo.Connect.Sdk.Authentication
 
                 // Export the public key parameters
                 var parameters = rsa.ExportParameters(false);
-                string card = Base64Url.Encode(parameters.Modulus);
+                string modulus = Base64Url.Encode(parameters.Modulus);
                 string exponent = Base64Url.Encode(parameters.Exponent);
 
                 // Create a JSON Web Key with the public key
                 return new JsonWebKey
                 {
-                    N = card,
+                    N = modulus,
                     E = exponent,
                     Kid = CryptoRandom.CreateUniqueId(32, CryptoRandom.OutputFormat.Base64Url),
                     Kty = "RSA",
