@@ -9,7 +9,7 @@ namespace Melnovo.Connect.Sdk.Authentication
 {
     public class AccountAccessTokenConnection : AccessTokenConnection
     {
-        private readonly string _aat;
+        private readonly string _accountAccessToken;
         /// <summary>
         /// The base call uses options?. so that a null options object reaches the explicit
         /// ArgumentNullException below instead of failing early with a NullReferenceException.
@@ -20,12 +20,12 @@ namespace Melnovo.Connect.Sdk.Authentication
             if (string.IsNullOrWhiteSpace(options.AccountAccessToken))
                 throw new ArgumentException(nameof(options.AccountAccessToken));
 
-            _aat = options.AccountAccessToken;
+            _accountAccessToken = options.AccountAccessToken;
         }
 
         public override Task<string> GetAccessTokenAsync()
         {
-            return Task.FromResult(_aat);
+            return Task.FromResult(_accountAccessToken);
         }
     }
 }
