@@ -12,7 +12,7 @@ namespace Melnovo.Connect.Sdk.Authentication
         public async Task<string> GetAuthorizationHeaderAsync()
         {
             var accessToken = await GetAccessTokenAsync();
-            return $"Bearer {accessToken}";
+            return $"{AuthenticationConstants.Bearer} {accessToken}";
         }
     }
 }

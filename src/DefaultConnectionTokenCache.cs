@@ -36,7 +36,7 @@ namespace Melnovo.Connect.Sdk.Authentication
         /// <param name="audienceId">The audience identifier.</param>
         public ConnectionToken Get(string audienceId)
         {
-            audienceId = audienceId ?? "Default";
+            audienceId = audienceId ?? AuthenticationConstants.DefaultAudienceId;
 
             if (!_tokenCache.TryGetValue(audienceId, out var token))
             {
@@ -64,7 +64,7 @@ namespace Melnovo.Connect.Sdk.Authentication
         /// <returns>true if the token cache has been set for the audience; otherwise, false.</returns>
         public bool Initialized(string audienceId)
         {
-            audienceId = audienceId ?? "Default";
+            audienceId = audienceId ?? AuthenticationConstants.DefaultAudienceId;
             // Initialized only means an entry exists; that entry may already be past its deadline.
             return _tokenCache.ContainsKey(audienceId);
         }
@@ -85,7 +85,7 @@ namespace Melnovo.Connect.Sdk.Authentication
         /// <param name="audienceId">The audience identifier.</param>
         public void Set(ConnectionToken token, string audienceId)
         {
-            audienceId = audienceId ?? "Default";
+            audienceId = audienceId ?? AuthenticationConstants.DefaultAudienceId;
 
             // Any old entry is disposed and removed first, so Set(null) simply clears the
             // audience.
@@ -120,7 +120,7 @@ namespace Melnovo.Connect.Sdk.Authentication
         /// <returns>true if the token is valid; otherwise, false.</returns>
         public bool Valid(string audienceId)
         {
-            audienceId = audienceId ?? "Default";
+            audienceId = audienceId ?? AuthenticationConstants.DefaultAudienceId;
 
             if (_tokenCache.ContainsKey(audienceId))
             {
