@@ -98,8 +98,7 @@ namespace Melnovo.Connect.Sdk.Authentication
             var response = await OidcProtocolHandler.GetUserInfoAsync(request);
             // The claims come from the userinfo response. The identity's Name reads the email
             // claim, IsInRole reads the role claim, and the authentication type is OIDC.
-            var claimsPrincipal = new ClaimsPrincipal(new ClaimsIdentity(response.Claims, "OIDC", "email", "role"));
-            return claimsPrincipal;
+            return new ClaimsPrincipal(new ClaimsIdentity(response.Claims, "OIDC", "email", "role"));
         }
         public async Task StoreAsync()
         {

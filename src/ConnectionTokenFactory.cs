@@ -13,14 +13,13 @@ namespace Melnovo.Connect.Sdk.Authentication
 
         public static ConnectionToken Create(TokenResponse tokenResponse, string previousRefreshToken)
         {
-            var connectionToken = new ConnectionToken
+            return new ConnectionToken
             {
                 AccessToken = tokenResponse.AccessToken,
                 RefreshToken = string.IsNullOrWhiteSpace(tokenResponse.RefreshToken) ? previousRefreshToken : tokenResponse.RefreshToken,
                 IdentityToken = tokenResponse.IdentityToken,
                 ExpiresAt = DateTime.Now.AddSeconds(tokenResponse.ExpiresIn),
             };
-            return connectionToken;
         }
 
     }

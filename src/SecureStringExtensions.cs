@@ -52,10 +52,7 @@ namespace Melnovo.Connect.Sdk.Authentication
             Converter.SecurePassword = str;
             // Assigning SecurePassword and then reading Password yields the plain-text form
             // through the credential.
-            var output = Converter.Password;
-
-            // Return the output
-            return output;
+            return Converter.Password;
         }
 
         /// <summary>
