@@ -63,7 +63,7 @@ namespace Melnovo.Connect.Sdk.Authentication
             // Discovery is fetched on every call, and OidcProtocolHandler throws
             // OidcProtocolException if the fetch fails.
             var discoResponse = await OidcProtocolHandler.GetDiscoveryDocumentAsync(Options.Authority, Options.ValidateEndpointsInDisoveryDocument);
-            var connection = TokenCache.Get();
+            var connectionToken = TokenCache.Get();
 
             // Use discovery document endpoint if available, otherwise fall back to manual construction
             var endSessionUrl = string.IsNullOrWhiteSpace(discoResponse.EndSessionEndpoint)
@@ -73,7 +73,7 @@ namespace Melnovo.Connect.Sdk.Authentication
             // No hint is added when confirm is true or no identity token is cached, so the
             // provider gets the bare sign-out URL. For example, confirm false with a cached
             // identity token gives the endpoint followed by ?id_token_hint= and that token.
-            if (confirm || connection == null || string.IsNullOrWhiteSpace(connection.IdentityToken))
+            if (confirm || connectionToken == null || string.IsNullOrWhiteSpace(connectionToken.IdentityToken))
                 return new Uri(endSessionUrl);
 
             return new Uri($"{endSessionUrl}?id_token_hint={TokenCache.Get().IdentityToken}");
@@ -146,7 +146,7 @@ namespace Melnovo.Connect.Sdk.Authentication
             if (response.Error == null || !response.Error.Equals(error, StringComparison.OrdinalIgnoreCase))
             {
                 if (response.Json != null && response.Json.HasValue)
-                    return response.Json.Value.TryGetProperty("error", out JsonElement jsonResponse) && jsonResponse.ToString().Equals(error, StringComparison.OrdinalIgnoreCase);
+                    return response.Json.Value.TryGetProperty("error", out JsonElement jsonError) && jsonError.ToString().Equals(error, StringComparison.OrdinalIgnoreCase);
 
                 return false;
             }

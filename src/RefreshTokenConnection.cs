@@ -52,14 +52,14 @@ namespace Melnovo.Connect.Sdk.Authentication
                 {
                     if (!_loadedFromStorage)
                     {
-                        var connectionToken = await _refreshTokenStorage.LoadAsync();
+                        var storageValue = await _refreshTokenStorage.LoadAsync();
                         _loadedFromStorage = true;
-                        if (connectionToken != null)
+                        if (storageValue != null)
                         {
                             // The loaded pair has no expiry, so ExpiresAt defaults to now and the
                             // default cache treats it as invalid. This forces the refresh below,
                             // which sends the stored access token as previous_token.
-                            TokenCache.Set(new ConnectionToken { RefreshToken = connectionToken.RefreshToken, AccessToken = connectionToken.AccessToken });
+                            TokenCache.Set(new ConnectionToken { RefreshToken = storageValue.RefreshToken, AccessToken = storageValue.AccessToken });
                         }
                     }
 

@@ -43,16 +43,16 @@ public class UserConnection : BaseUserConnection, ISwitchUserConnection
             {
                 if (!_loadedFromStorage)
                 {
-                    var data = await this._refreshTokenStorage.LoadAsync();
+                    var storageValue = await this._refreshTokenStorage.LoadAsync();
                     this._loadedFromStorage = true;
                     // A stored value seeds the cache, so the refresh step below can use its
                     // refresh token without a dialog.
-                    if (data != null)
+                    if (storageValue != null)
                     {
                         var connectionToken = new ConnectionToken
                         {
-                            RefreshToken = data.RefreshToken,
-                            AccessToken = data.AccessToken
+                            RefreshToken = storageValue.RefreshToken,
+                            AccessToken = storageValue.AccessToken
                         };
                         TokenCache.Set(connectionToken);
                     }
