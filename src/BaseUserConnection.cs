@@ -76,7 +76,7 @@ namespace Melnovo.Connect.Sdk.Authentication
             if (confirm || connectionToken == null || string.IsNullOrWhiteSpace(connectionToken.IdentityToken))
                 return new Uri(endSessionUrl);
 
-            return new Uri($"{endSessionUrl}?id_token_hint={TokenCache.Get().IdentityToken}");
+            return new Uri($"{endSessionUrl}?id_token_hint={connectionToken.IdentityToken}");
         }
 
         /// <summary>
